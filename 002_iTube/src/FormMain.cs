@@ -191,6 +191,7 @@ namespace iTube
 			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 			StreamReader reader = new StreamReader(response.GetResponseStream());
 			string content = reader.ReadToEnd();
+			response.Close();
 
 			if (content.IndexOf("logging in") > -1)
 			{
@@ -212,6 +213,7 @@ namespace iTube
 				CookieCollection cookies = response.Cookies;
 				reader = new StreamReader(response.GetResponseStream());
 				content = reader.ReadToEnd();
+				response.Close();
 
 				lblStatus.Text = "Mature content: confirming...";
 
@@ -232,6 +234,7 @@ namespace iTube
 				cookies.Add(response.Cookies);
 				reader = new StreamReader(response.GetResponseStream());
 				content = reader.ReadToEnd();
+				response.Close();
 			}
 
 			Match titleMatch = Regex.Match(content, "<h1[^>]+>(.+?)<", RegexOptions.Compiled);
