@@ -37,6 +37,10 @@ class Handler(BaseHTTPRequestHandler):
     def redirect(self, to, cookies=()):
         self.send(302, headers=[('Location', to)] + [('Set-Cookie', c + '; Path=/') for c in cookies])
 
+    def cookies(self):
+        cookies = SimpleCookie(self.headers.get('Cookie', ''))
+        return cookies, cookies['LOGIN_INFO'].value if 'LOGIN_INFO' in cookies else ''
+
     def do_GET(self):
         url = urlsplit(self.path)
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
@@ -51,8 +55,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.send(200, flv.read(), [('Content-Type', 'video/x-flv')])
         if url.path != '/watch':
             return self.send(404, b'Not found')
-        cookies = SimpleCookie(self.headers.get('Cookie', ''))
-        session = cookies['LOGIN_INFO'].value if 'LOGIN_INFO' in cookies else ''
+        cookies, session = self.cookies()
         if restricted and not (session in sessions and 'is_adult' in cookies
                                and hmac.compare_digest(cookies['is_adult'].value, sign('adult' + session))):
             page = '<p>This video may be inappropriate for some users. Please verify your age by logging in.</p>'
@@ -76,8 +79,7 @@ class Handler(BaseHTTPRequestHandler):
             sessions.add(session)
             return self.redirect(next_url, ['LOGIN_INFO=' + session])
         if url.path == '/verify_age':
-            cookies = SimpleCookie(self.headers.get('Cookie', ''))
-            session = cookies['LOGIN_INFO'].value if 'LOGIN_INFO' in cookies else ''
+            cookies, session = self.cookies()
             if session not in sessions:
                 return self.send(200, b'<p>Please confirm your age by logging in.</p>')
             return self.redirect(next_url, ['is_adult=' + sign('adult' + session)])
