@@ -96,11 +96,16 @@ namespace iTube.Tests
         {
             Control text = Part(form, "txtURL"), go = Part(form, "btnGo"), status = Part(form, "lblStatus");
             text.Text = address;
+            int window = Thread.CurrentThread.ManagedThreadId, elsewhere = 0;
+            EventHandler changed = delegate { if (Thread.CurrentThread.ManagedThreadId != window) elsewhere++; };
+            status.TextChanged += changed;
             ((Button)go).PerformClick();
             for (var until = DateTime.Now.AddMinutes(2); !go.Enabled && DateTime.Now < until; Thread.Sleep(50))
             {
                 Application.DoEvents();
             }
+            status.TextChanged -= changed;
+            Assert.Equal(0, elsewhere);
             return status.Text;
         }
 

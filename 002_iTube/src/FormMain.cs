@@ -183,7 +183,7 @@ namespace iTube
 
 		string getFLVRequest(string pageURL)
 		{
-			lblStatus.Text = "Looking up link to download the video from...";
+			Invoke((MethodInvoker)delegate { lblStatus.Text = "Looking up link to download the video from..."; });
 
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://www.youtube.com" + pageURL);
 			request.Method = "GET";
@@ -195,7 +195,7 @@ namespace iTube
 
 			if (content.IndexOf("logging in") > -1)
 			{
-				lblStatus.Text = "Mature content: logging in...";
+				Invoke((MethodInvoker)delegate { lblStatus.Text = "Mature content: logging in..."; });
 
 				request = (HttpWebRequest)WebRequest.Create("http://www.youtube.com/login");
 				request.AllowAutoRedirect = false;
@@ -215,7 +215,7 @@ namespace iTube
 				content = reader.ReadToEnd();
 				response.Close();
 
-				lblStatus.Text = "Mature content: confirming...";
+				Invoke((MethodInvoker)delegate { lblStatus.Text = "Mature content: confirming..."; });
 
 				request = (HttpWebRequest)WebRequest.Create("http://www.youtube.com/verify_age?next_url=" + HttpUtility.UrlEncode(pageURL));
 				request.AllowAutoRedirect = true;
@@ -244,7 +244,7 @@ namespace iTube
 			{
 				title = title.Replace(invalid, '-');
 			}
-			lblStatus.Text = "Downloading video...";
+			Invoke((MethodInvoker)delegate { lblStatus.Text = "Downloading video..."; });
 
 			titleMatch = Regex.Match(content, "(video_id=.+?)&.+?(&t=.+?)&f", RegexOptions.Compiled);
 			string downloadURL = "http://www.youtube.com/get_video?" + titleMatch.Groups[1] + titleMatch.Groups[2];
@@ -255,13 +255,13 @@ namespace iTube
 
 			Stream writing = File.OpenWrite(title + ".flv");
 
-			progressBar.Maximum = (int)response.ContentLength;
+			Invoke((MethodInvoker)delegate { progressBar.Maximum = (int)response.ContentLength; });
 			byte[] data1 = new byte[8 * 1024];
 			for (; ;)
 			{
 				int actuallyRead = reading.Read(data1, 0, data1.Length);
 
-				progressBar.Value += actuallyRead;
+				Invoke((MethodInvoker)delegate { progressBar.Value += actuallyRead; });
 
 				if (actuallyRead <= 0)
 				{
@@ -274,7 +274,7 @@ namespace iTube
 			writing.Close();
 			reading.Close();
 
-			lblStatus.Text = "Video downloaded...";
+			Invoke((MethodInvoker)delegate { lblStatus.Text = "Video downloaded..."; });
 			return title;
 		}
 
@@ -290,7 +290,7 @@ namespace iTube
 		{
 			try
 			{
-				lblStatus.Text = "Converting video...";
+				Invoke((MethodInvoker)delegate { lblStatus.Text = "Converting video..."; });
 
 				string line;
 
@@ -300,7 +300,7 @@ namespace iTube
 					Match findDuration = Regex.Match(line, @"Duration:\s*(\d\d):(\d\d):(\d\d)", RegexOptions.Compiled);
 					if (findDuration.Success)
 					{
-						progressBar.Maximum = Int32.Parse(findDuration.Groups[1].Value) * 3600 + Int32.Parse(findDuration.Groups[2].Value) * 60 + Int32.Parse(findDuration.Groups[3].Value);
+						Invoke((MethodInvoker)delegate { progressBar.Maximum = Int32.Parse(findDuration.Groups[1].Value) * 3600 + Int32.Parse(findDuration.Groups[2].Value) * 60 + Int32.Parse(findDuration.Groups[3].Value); });
 
 						break;
 					}
@@ -311,7 +311,8 @@ namespace iTube
 					Match findProgress = Regex.Match(line, @"time=\s*(\d+)", RegexOptions.Compiled);
 					if (findProgress.Success)
 					{
-						progressBar.Value = Int32.Parse(findProgress.Groups[1].Value);
+						int time = Int32.Parse(findProgress.Groups[1].Value);
+						Invoke((MethodInvoker)delegate { progressBar.Value = time; });
 					}
 				}
 			}
@@ -328,23 +329,29 @@ namespace iTube
 
 			try
 			{
-				string[] parts = txtURL.Text.Split('/');
+				string[] parts = ((string)Invoke(new Func<string>(() => txtURL.Text))).Split('/');
 
 				title = getFLVRequest("/" + parts[parts.Length - 1]);
 			}
 			catch (Exception)
 			{
-				lblStatus.Text = "Failed to download the video - please make sure you have a valid URL...";
-				setGUI(true);
+				Invoke((MethodInvoker)delegate
+				{
+					lblStatus.Text = "Failed to download the video - please make sure you have a valid URL...";
+					setGUI(true);
+				});
 				return;
 			}
 
 			try
 			{
-				lblStatus.Text = "Starting conversion...";
+				Invoke((MethodInvoker)delegate
+				{
+					lblStatus.Text = "Starting conversion...";
 
-				progressBar.Maximum = (int)new FileInfo(title + ".flv").Length;
-				progressBar.Value = 0;
+					progressBar.Maximum = (int)new FileInfo(title + ".flv").Length;
+					progressBar.Value = 0;
+				});
 
 				process.StartInfo.Arguments = " -y  -maxfr 30 -i \"" + title + ".flv\" -title \"" + title + "\" -timestamp \"2006-08-30 08:53:59\" -bitexact -vol 256 -vcodec xvid -s 320x240 -b 768 -acodec aac -ac 2 -ab 64 -f mp4 \"" + title + ".mp4\"";
 
@@ -354,34 +361,40 @@ namespace iTube
 			}
 			catch (Exception)
 			{
-				lblStatus.Text = "Error converting the video...";
-				progressBar.Value = 0;
-				setGUI(true);
+				Invoke((MethodInvoker)delegate
+				{
+					lblStatus.Text = "Error converting the video...";
+					progressBar.Value = 0;
+					setGUI(true);
+				});
 				return;
 			}
 
 			File.Delete(title + ".flv");
 
-			lblStatus.Text = "Importing into iTunes...";
+			Invoke((MethodInvoker)delegate { lblStatus.Text = "Importing into iTunes..."; });
 
 			import.StartInfo.Arguments = "\"" + System.IO.Directory.GetCurrentDirectory() + "/" + title + ".mp4" + "\"";
 
 			import.Start();
 
 			string output = import.StandardOutput.ReadToEnd();
-			if (output.Equals("ok"))
+			Invoke((MethodInvoker)delegate
 			{
-				lblStatus.Text = "Done...";
-			}
-			else
-			{
-				lblStatus.Text = "Error importing video into iTunes...";
-			}
+				if (output.Equals("ok"))
+				{
+					lblStatus.Text = "Done...";
+				}
+				else
+				{
+					lblStatus.Text = "Error importing video into iTunes...";
+				}
 
-			progressBar.Value = 0;
+				progressBar.Value = 0;
 
-			Focus();
-			setGUI(true);
+				Focus();
+				setGUI(true);
+			});
 		}
 
 		private void button1_Click(object sender, System.EventArgs e)
