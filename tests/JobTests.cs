@@ -58,6 +58,10 @@ namespace iTube.Tests
             File.Copy(Path.Combine(folder, "cats.flv"), Path.Combine(folder, "restricted", "adult.flv"));
             File.WriteAllText(Path.Combine(folder, "cats.txt"), "Cats: a film\n");
             File.WriteAllText(Path.Combine(folder, "broken.flv"), "not a video");
+            // Its metadata gives one second, so the converter's time passes the duration it reports.
+            byte[] longer = File.ReadAllBytes(Path.Combine(folder, "cats.flv"));
+            new byte[] { 0x3F, 0xF0, 0, 0, 0, 0, 0, 0 }.CopyTo(longer, Encoding.ASCII.GetString(longer).IndexOf("duration") + 9);
+            File.WriteAllBytes(Path.Combine(folder, "longer.flv"), longer);
 
             var free = new TcpListener(System.Net.IPAddress.Loopback, 0);
             free.Start();
@@ -123,18 +127,25 @@ namespace iTube.Tests
                 Assert.Contains(mp4, File.ReadAllLines(ImportTests.Library));
 
                 Assert.Equal("Done...", Go(form, "www.youtube.com/watch?v=adult"));
+                string longer = Path.Combine(ImportTests.Here, "longer.mp4");
+                File.Delete(longer);
+                Assert.Equal("Done...", Go(form, "http://www.youtube.com/watch?v=longer"));
+                Assert.Contains("moov", Encoding.ASCII.GetString(File.ReadAllBytes(longer)));
             }
         }
 
         [Fact]
         public void ReportsBadAddressesAndVideos()
         {
+            string broken = Path.Combine(ImportTests.Here, "broken.flv");
+            File.Delete(broken);
             using (var form = new FormMain())
             {
                 form.Show();
                 Assert.Equal("Invalid URL...", Go(form, "vimeo.com/123"));
                 Assert.Equal("Failed to download the video - please make sure you have a valid URL...", Go(form, "http://www.youtube.com/watch?v=nosuchvideo"));
-                Assert.Equal("Error importing video into iTunes...", Go(form, "http://youtube.com/watch?v=broken"));
+                Assert.Equal("Error converting the video...", Go(form, "http://youtube.com/watch?v=broken"));
+                Assert.True(File.Exists(broken));
             }
         }
     }

@@ -311,13 +311,15 @@ namespace iTube
 					Match findProgress = Regex.Match(line, @"time=\s*(\d+)", RegexOptions.Compiled);
 					if (findProgress.Success)
 					{
+						// The converter's last time can pass the whole seconds of the input's duration
 						int time = Int32.Parse(findProgress.Groups[1].Value);
-						Invoke((MethodInvoker)delegate { progressBar.Value = time; });
+						Invoke((MethodInvoker)delegate { progressBar.Value = Math.Min(time, progressBar.Maximum); });
 					}
 				}
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 
@@ -358,6 +360,13 @@ namespace iTube
 				process.Start();
 
 				readStdOut();
+
+				// A failed conversion keeps the FLV and is not imported
+				process.WaitForExit();
+				if (process.ExitCode != 0)
+				{
+					throw new Exception("The converter failed");
+				}
 			}
 			catch (Exception)
 			{
