@@ -253,26 +253,32 @@ namespace iTube
 			response = (HttpWebResponse)request.GetResponse();
 			Stream reading = response.GetResponseStream();
 
-			Stream writing = File.OpenWrite(title + ".flv");
+			Stream writing = File.Create(title + ".flv");
 
-			Invoke((MethodInvoker)delegate { progressBar.Maximum = (int)response.ContentLength; });
+			// A response without a length reports -1, and the bar takes no negative maximum
+			Invoke((MethodInvoker)delegate { progressBar.Maximum = Math.Max((int)response.ContentLength, 0); });
 			byte[] data1 = new byte[8 * 1024];
-			for (; ;)
+			try
 			{
-				int actuallyRead = reading.Read(data1, 0, data1.Length);
-
-				Invoke((MethodInvoker)delegate { progressBar.Value += actuallyRead; });
-
-				if (actuallyRead <= 0)
+				for (; ;)
 				{
-					break;
+					int actuallyRead = reading.Read(data1, 0, data1.Length);
+
+					Invoke((MethodInvoker)delegate { progressBar.Value = Math.Min(progressBar.Value + actuallyRead, progressBar.Maximum); });
+
+					if (actuallyRead <= 0)
+					{
+						break;
+					}
+
+					writing.Write(data1, 0, actuallyRead);
 				}
-
-				writing.Write(data1, 0, actuallyRead);
 			}
-
-			writing.Close();
-			reading.Close();
+			finally
+			{
+				writing.Close();
+				reading.Close();
+			}
 
 			Invoke((MethodInvoker)delegate { lblStatus.Text = "Video downloaded..."; });
 			return title;
