@@ -78,7 +78,7 @@ namespace iTube
             this.btnGo.Size = new System.Drawing.Size(64, 23);
             this.btnGo.TabIndex = 1;
             this.btnGo.Text = "Go!";
-            this.btnGo.Click += new System.EventHandler(this.button1_Click);
+            this.btnGo.Click += new System.EventHandler(this.btnGo_Click);
             // 
             // txtURL
             // 
@@ -412,7 +412,7 @@ namespace iTube
 			});
 		}
 
-		private void button1_Click(object sender, System.EventArgs e)
+		private void btnGo_Click(object sender, System.EventArgs e)
 		{
 			string url = txtURL.Text;
 
