@@ -246,8 +246,8 @@ namespace iTube
 			}
 			Invoke((MethodInvoker)delegate { lblStatus.Text = "Downloading video..."; });
 
-			titleMatch = Regex.Match(content, "(video_id=.+?)&.+?(&t=.+?)&f", RegexOptions.Compiled);
-			string downloadURL = "http://www.youtube.com/get_video?" + titleMatch.Groups[1] + titleMatch.Groups[2];
+			Match videoMatch = Regex.Match(content, "(video_id=.+?)&.+?(&t=.+?)&f", RegexOptions.Compiled);
+			string downloadURL = "http://www.youtube.com/get_video?" + videoMatch.Groups[1] + videoMatch.Groups[2];
 
 			request = (HttpWebRequest)WebRequest.Create(downloadURL);
 			response = (HttpWebResponse)request.GetResponse();
@@ -257,12 +257,12 @@ namespace iTube
 
 			// A response without a length reports -1, and the bar takes no negative maximum
 			Invoke((MethodInvoker)delegate { progressBar.Maximum = Math.Max((int)response.ContentLength, 0); });
-			byte[] data1 = new byte[8 * 1024];
+			byte[] buffer = new byte[8 * 1024];
 			try
 			{
 				for (; ;)
 				{
-					int actuallyRead = reading.Read(data1, 0, data1.Length);
+					int actuallyRead = reading.Read(buffer, 0, buffer.Length);
 
 					Invoke((MethodInvoker)delegate { progressBar.Value = Math.Min(progressBar.Value + actuallyRead, progressBar.Maximum); });
 
@@ -271,7 +271,7 @@ namespace iTube
 						break;
 					}
 
-					writing.Write(data1, 0, actuallyRead);
+					writing.Write(buffer, 0, actuallyRead);
 				}
 			}
 			finally
