@@ -290,9 +290,9 @@ namespace iTube
 			txtURL.Enabled = enabled;
 		}
 
-		delegate void readStdOutDelegate();
+		delegate void readStdErrDelegate();
 
-		void readStdOut()
+		void readStdErr()
 		{
 			try
 			{
@@ -300,8 +300,8 @@ namespace iTube
 
 				string line;
 
-				StreamReader stdout = process.StandardError;
-				while ((line = stdout.ReadLine()) != null)
+				StreamReader stderr = process.StandardError;
+				while ((line = stderr.ReadLine()) != null)
 				{
 					Match findDuration = Regex.Match(line, @"Duration:\s*(\d\d):(\d\d):(\d\d)", RegexOptions.Compiled);
 					if (findDuration.Success)
@@ -312,7 +312,7 @@ namespace iTube
 					}
 				}
 
-				while ((line = stdout.ReadLine()) != null)
+				while ((line = stderr.ReadLine()) != null)
 				{
 					Match findProgress = Regex.Match(line, @"time=\s*(\d+)", RegexOptions.Compiled);
 					if (findProgress.Success)
@@ -365,7 +365,7 @@ namespace iTube
 
 				process.Start();
 
-				readStdOut();
+				readStdErr();
 
 				// A failed conversion keeps the FLV and is not imported
 				process.WaitForExit();
