@@ -294,38 +294,31 @@ namespace iTube
 
 		void readStdErr()
 		{
-			try
+			Invoke((MethodInvoker)delegate { lblStatus.Text = "Converting video..."; });
+
+			string line;
+
+			StreamReader stderr = process.StandardError;
+			while ((line = stderr.ReadLine()) != null)
 			{
-				Invoke((MethodInvoker)delegate { lblStatus.Text = "Converting video..."; });
-
-				string line;
-
-				StreamReader stderr = process.StandardError;
-				while ((line = stderr.ReadLine()) != null)
+				Match findDuration = Regex.Match(line, @"Duration:\s*(\d\d):(\d\d):(\d\d)", RegexOptions.Compiled);
+				if (findDuration.Success)
 				{
-					Match findDuration = Regex.Match(line, @"Duration:\s*(\d\d):(\d\d):(\d\d)", RegexOptions.Compiled);
-					if (findDuration.Success)
-					{
-						Invoke((MethodInvoker)delegate { progressBar.Maximum = Int32.Parse(findDuration.Groups[1].Value) * 3600 + Int32.Parse(findDuration.Groups[2].Value) * 60 + Int32.Parse(findDuration.Groups[3].Value); });
+					Invoke((MethodInvoker)delegate { progressBar.Maximum = Int32.Parse(findDuration.Groups[1].Value) * 3600 + Int32.Parse(findDuration.Groups[2].Value) * 60 + Int32.Parse(findDuration.Groups[3].Value); });
 
-						break;
-					}
-				}
-
-				while ((line = stderr.ReadLine()) != null)
-				{
-					Match findProgress = Regex.Match(line, @"time=\s*(\d+)", RegexOptions.Compiled);
-					if (findProgress.Success)
-					{
-						// The converter's last time can pass the whole seconds of the input's duration
-						int time = Int32.Parse(findProgress.Groups[1].Value);
-						Invoke((MethodInvoker)delegate { progressBar.Value = Math.Min(time, progressBar.Maximum); });
-					}
+					break;
 				}
 			}
-			catch (Exception)
+
+			while ((line = stderr.ReadLine()) != null)
 			{
-				throw;
+				Match findProgress = Regex.Match(line, @"time=\s*(\d+)", RegexOptions.Compiled);
+				if (findProgress.Success)
+				{
+					// The converter's last time can pass the whole seconds of the input's duration
+					int time = Int32.Parse(findProgress.Groups[1].Value);
+					Invoke((MethodInvoker)delegate { progressBar.Value = Math.Min(time, progressBar.Maximum); });
+				}
 			}
 		}
 
